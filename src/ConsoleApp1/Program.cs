@@ -15,12 +15,15 @@ namespace ConsoleApp1
         static string _description_tram = "";
         static string _gtin_tram = "";
         static string _boutique = "";
+        static string _sftp_serveur = Environment.GetEnvironmentVariable("SFTP_SERVEUR") ?? "ftp.cluster020.hosting.ovh.net";
+        static string _sftp_utilisateur = Environment.GetEnvironmentVariable("SFTP_UTILISATEUR") ?? "<SFTP_USER>";
+        static string _sftp_mot_de_passe = Environment.GetEnvironmentVariable("SFTP_MOT_DE_PASSE") ?? "<SFTP_PASSWORD>";
         
 		static void Main(string[] args)
         {
             OfficeOpenXml.ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
-            _chemin = @"C:\generateur-talnevex.fr\ConsoleApp1\";
+            _chemin = Environment.GetEnvironmentVariable("CHEMIN") ?? @"C:\generateur-talnevex.fr\ConsoleApp1\";
 
             Console.WriteLine("Version 2020-09-15");
             Console.WriteLine("---");
@@ -51,27 +54,27 @@ namespace ConsoleApp1
             
             switch (_boutique){
                 case "talnevex.fr" :
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-talnevex-fr.xlsx");}
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-talnevex-fr.csv")){ System.IO.File.Delete(_chemin + @"OUT\flux-talnevex-fr.csv");}
-                    System.IO.File.Copy(_chemin + @"structure.xlsx",_chemin + @"OUT\flux-talnevex-fr.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-talnevex-fr.xlsx");}
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-talnevex-fr.csv")){ System.IO.File.Delete(_chemin + @"OUT/flux-talnevex-fr.csv");}
+                    System.IO.File.Copy(_chemin + @"structure.xlsx",_chemin + @"OUT/flux-talnevex-fr.xlsx");
 
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-facebook-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-facebook-talnevex-fr.xlsx");}
-                    System.IO.File.Copy(_chemin + @"structure-fb.xlsx",_chemin + @"OUT\flux-facebook-talnevex-fr.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-facebook-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-facebook-talnevex-fr.xlsx");}
+                    System.IO.File.Copy(_chemin + @"structure-fb.xlsx",_chemin + @"OUT/flux-facebook-talnevex-fr.xlsx");
 
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-google-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-google-talnevex-fr.xlsx");}
-                    System.IO.File.Copy(_chemin + @"structure-google.xlsx",_chemin + @"OUT\flux-google-talnevex-fr.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-google-talnevex-fr.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-google-talnevex-fr.xlsx");}
+                    System.IO.File.Copy(_chemin + @"structure-google.xlsx",_chemin + @"OUT/flux-google-talnevex-fr.xlsx");
 
                     break;
                 case "brabevik-boutique.com":
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-brabevik-boutique-com.xlsx");}
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-brabevik-boutique-com.csv")){ System.IO.File.Delete(_chemin + @"OUT\flux-brabevik-boutique-com.csv");}
-                    System.IO.File.Copy(_chemin + @"structure.xlsx",_chemin + @"OUT\flux-brabevik-boutique-com.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-brabevik-boutique-com.xlsx");}
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-brabevik-boutique-com.csv")){ System.IO.File.Delete(_chemin + @"OUT/flux-brabevik-boutique-com.csv");}
+                    System.IO.File.Copy(_chemin + @"structure.xlsx",_chemin + @"OUT/flux-brabevik-boutique-com.xlsx");
 
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx");}
-                    System.IO.File.Copy(_chemin + @"structure-fb.xlsx",_chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx");}
+                    System.IO.File.Copy(_chemin + @"structure-fb.xlsx",_chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx");
 
-                    if (System.IO.File.Exists(_chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx");}
-                    System.IO.File.Copy(_chemin + @"structure-google.xlsx",_chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx");
+                    if (System.IO.File.Exists(_chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx")){ System.IO.File.Delete(_chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx");}
+                    System.IO.File.Copy(_chemin + @"structure-google.xlsx",_chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx");
 
                     break;
             }
@@ -86,18 +89,18 @@ namespace ConsoleApp1
 
             switch (_boutique){
                 case "talnevex.fr" :
-                    _flux_xlsx_final = new System.IO.FileInfo(_chemin + @"OUT\flux-talnevex-fr.xlsx");
-                    _flux_csv_final = new System.IO.StreamWriter(_chemin + @"OUT\flux-talnevex-fr.csv");
+                    _flux_xlsx_final = new System.IO.FileInfo(_chemin + @"OUT/flux-talnevex-fr.xlsx");
+                    _flux_csv_final = new System.IO.StreamWriter(_chemin + @"OUT/flux-talnevex-fr.csv");
 
-                    _flux_facebook = new System.IO.FileInfo(_chemin + @"OUT\flux-facebook-talnevex-fr.xlsx");
-                    _flux_google = new System.IO.FileInfo(_chemin + @"OUT\flux-google-talnevex-fr.xlsx");
+                    _flux_facebook = new System.IO.FileInfo(_chemin + @"OUT/flux-facebook-talnevex-fr.xlsx");
+                    _flux_google = new System.IO.FileInfo(_chemin + @"OUT/flux-google-talnevex-fr.xlsx");
                     break;
                 case "brabevik-boutique.com":
-                    _flux_xlsx_final = new System.IO.FileInfo(_chemin + @"OUT\flux-brabevik-boutique-com.xlsx");
-                    _flux_csv_final = new System.IO.StreamWriter(_chemin + @"OUT\flux-brabevik-boutique-com.csv");
+                    _flux_xlsx_final = new System.IO.FileInfo(_chemin + @"OUT/flux-brabevik-boutique-com.xlsx");
+                    _flux_csv_final = new System.IO.StreamWriter(_chemin + @"OUT/flux-brabevik-boutique-com.csv");
 
-                    _flux_facebook = new System.IO.FileInfo(_chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx");
-                    _flux_google = new System.IO.FileInfo(_chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx");
+                    _flux_facebook = new System.IO.FileInfo(_chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx");
+                    _flux_google = new System.IO.FileInfo(_chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx");
                     break;
             }
 
@@ -137,7 +140,7 @@ namespace ConsoleApp1
                 
                 Console.WriteLine("");
                 Console.WriteLine("=> Ouverture fichier export");
-                System.IO.FileInfo _source = new System.IO.FileInfo(_chemin + @"IN\source.xlsx");
+                System.IO.FileInfo _source = new System.IO.FileInfo(_chemin + @"IN/source.xlsx");
 
                 using (ExcelPackage _package_source = new ExcelPackage(_source))
                 {
@@ -396,7 +399,7 @@ namespace ConsoleApp1
 
                                     _flux.Cells["J" + i_line_dest].Value = _ean2;
 
-                                    _content_csv = _content_csv + ";" + _source_wb.Cells["J" + i_line].Value.ToString().Trim().Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
+                                    _content_csv = _content_csv + ";" + _ean2.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
                                     _flux_xlsx_google_wb.Cells["J" + i_line_dest].Value = _ean2;
                                     _flux_xlsx_facebook_wb.Cells["L" + i_line_dest].Value = _ean2;
                                 }
@@ -486,19 +489,19 @@ namespace ConsoleApp1
             Console.WriteLine("");
             Console.WriteLine("=> Envois flux FTP");
 
-            using (var client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "<SFTP_USER>", "<SFTP_PASSWORD>"))
+            using (var client = new SftpClient(_sftp_serveur, 22, _sftp_utilisateur, _sftp_mot_de_passe))
             {
 
                 string _fr_xlsx_source = "";
 
                 switch (_boutique){
                     case "talnevex.fr" :
-                        _fr_xlsx_source = _chemin + @"OUT\flux-talnevex-fr.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-talnevex-fr.xlsx");
+                        _fr_xlsx_source = _chemin + @"OUT/flux-talnevex-fr.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-talnevex-fr.xlsx");
                         break;
                     case "brabevik-boutique.com":
-                        _fr_xlsx_source = _chemin + @"OUT\flux-brabevik-boutique-com.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-brabevik-boutique-com.xlsx");
+                        _fr_xlsx_source = _chemin + @"OUT/flux-brabevik-boutique-com.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-brabevik-boutique-com.xlsx");
                         break;
                 }
                 
@@ -512,18 +515,18 @@ namespace ConsoleApp1
                 client.Disconnect();
             }
 
-            using (var client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "<SFTP_USER>", "<SFTP_PASSWORD>"))
+            using (var client = new SftpClient(_sftp_serveur, 22, _sftp_utilisateur, _sftp_mot_de_passe))
             {
                 string _fr_csv_source = "";
 
                 switch (_boutique){
                     case "talnevex.fr" :
-                        _fr_csv_source = _chemin + @"OUT\flux-talnevex-fr.csv";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-talnevex-fr.csv");
+                        _fr_csv_source = _chemin + @"OUT/flux-talnevex-fr.csv";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-talnevex-fr.csv");
                         break;
                     case "brabevik-boutique.com":
-                        _fr_csv_source = _chemin + @"OUT\flux-brabevik-boutique-com.csv";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-brabevik-boutique-com.csv");
+                        _fr_csv_source = _chemin + @"OUT/flux-brabevik-boutique-com.csv";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-brabevik-boutique-com.csv");
                         break;
                 }
                 
@@ -537,18 +540,18 @@ namespace ConsoleApp1
                 client.Disconnect();
             }
 
-            using (var client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "<SFTP_USER>", "<SFTP_PASSWORD>"))
+            using (var client = new SftpClient(_sftp_serveur, 22, _sftp_utilisateur, _sftp_mot_de_passe))
             {
                 string _facebook_fr_xlsx_source = "";
 
                 switch (_boutique){
                     case "talnevex.fr" :
-                        _facebook_fr_xlsx_source = _chemin + @"OUT\flux-facebook-talnevex-fr.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-facebook-talnevex-fr.xlsx");
+                        _facebook_fr_xlsx_source = _chemin + @"OUT/flux-facebook-talnevex-fr.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-facebook-talnevex-fr.xlsx");
                         break;
                     case "brabevik-boutique.com":
-                        _facebook_fr_xlsx_source = _chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-facebook-brabevik-boutique-com.xlsx");
+                        _facebook_fr_xlsx_source = _chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-facebook-brabevik-boutique-com.xlsx");
                         break;
                 }
                 
@@ -562,18 +565,18 @@ namespace ConsoleApp1
                 client.Disconnect();
             }
 
-            using (var client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "<SFTP_USER>", "<SFTP_PASSWORD>"))
+            using (var client = new SftpClient(_sftp_serveur, 22, _sftp_utilisateur, _sftp_mot_de_passe))
             {
                 string _google_fr_xlsx_source = "";
 
                 switch (_boutique){
                     case "talnevex.fr" :
-                        _google_fr_xlsx_source = _chemin + @"OUT\flux-google-talnevex-fr.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-google-talnevex-fr.xlsx");
+                        _google_fr_xlsx_source = _chemin + @"OUT/flux-google-talnevex-fr.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-google-talnevex-fr.xlsx");
                         break;
                     case "brabevik-boutique.com":
-                        _google_fr_xlsx_source = _chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx";
-                        Console.WriteLine("=> " + _chemin + @"OUT\flux-google-brabevik-boutique-com.xlsx");
+                        _google_fr_xlsx_source = _chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx";
+                        Console.WriteLine("=> " + _chemin + @"OUT/flux-google-brabevik-boutique-com.xlsx");
                         break;
                 }
                 
@@ -632,7 +635,7 @@ namespace ConsoleApp1
 
         public static void recuperation_valeur_flux(string sku)
         {
-            System.IO.FileInfo _flux_tram = new System.IO.FileInfo(_chemin + @"TRAM\flux-tram.xlsx");
+            System.IO.FileInfo _flux_tram = new System.IO.FileInfo(_chemin + @"TRAM/flux-tram.xlsx");
 
             using (ExcelPackage _package = new ExcelPackage(_flux_tram))
             {
