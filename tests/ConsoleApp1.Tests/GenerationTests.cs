@@ -11,7 +11,7 @@ namespace ConsoleApp1.Tests
     public class Generation : IDisposable
     {
         public static string _sku_long = "CEINTURE-" + new string('9', 66);
-        public static string _description_longue = "Robe " + new string('a', 700);
+        static string _description_longue = "Robe " + new string('a', 700);
 
         // Export : A..R, dont une ligne sans prix actuel (laissée de côté)
         static string[][] _produits = {
