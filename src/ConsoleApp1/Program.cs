@@ -166,18 +166,18 @@ namespace ConsoleApp1
                         {
                             if (_source_wb.Cells["G" + i_line].Value.ToString().Trim() != "" && _source_wb.Cells["H" + i_line].Value.ToString().Trim() != "")
                             {
-                                _sku = netoyer_reference(_source_wb.Cells["J" + i_line].Value.ToString().Trim());                                   
+                                _sku = netoyer_reference(Convert.ToString(_source_wb.Cells["J" + i_line].Value).Trim());                                   
 
                                 _description_tram = "";
                                 _gtin_tram = "";
 
-                                recuperation_valeur_flux(_source_wb.Cells["J" + i_line].Value.ToString().Trim());
+                                recuperation_valeur_flux(Convert.ToString(_source_wb.Cells["J" + i_line].Value).Trim());
                                 Console.WriteLine(i_line + " -- ###" + _source_wb.Cells["H" + i_line].Value.ToString().Trim() + "###");
                                                         
                                 if (_sku_parent != _source_wb.Cells["A" + i_line].Value.ToString().Trim())
                                 { 
                                     _sku_parent = _source_wb.Cells["A" + i_line].Value.ToString().Trim();                                
-                                    _marque = _source_wb.Cells["E" + i_line].Value.ToString().Trim();
+                                    _marque = Convert.ToString(_source_wb.Cells["E" + i_line].Value).Trim();
 
                                     // récupération description
                                     if (_description_tram == "") {
@@ -385,12 +385,19 @@ namespace ConsoleApp1
                                 }
 
                                 // marque
-                                _flux.Cells["I" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
-                                
-                                _content_csv = _content_csv + ";" + _source_wb.Cells["I" + i_line].Value.ToString().Trim().Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
-                                
-                                _flux_xlsx_google_wb.Cells["I" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
-                                _flux_xlsx_facebook_wb.Cells["M" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
+                                if (_source_wb.Cells["I" + i_line].Value != null)
+                                {
+                                    _flux.Cells["I" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
+                                    
+                                    _content_csv = _content_csv + ";" + _source_wb.Cells["I" + i_line].Value.ToString().Trim().Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
+                                    
+                                    _flux_xlsx_google_wb.Cells["I" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
+                                    _flux_xlsx_facebook_wb.Cells["M" + i_line_dest].Value = _source_wb.Cells["I" + i_line].Value.ToString().Trim();
+                                }
+                                else
+                                {
+                                    _content_csv = _content_csv + ";" + "";
+                                }
 
                                 // gtin
                                 if (_gtin_tram != "")
@@ -603,10 +610,10 @@ namespace ConsoleApp1
         {
             string stringResult = chaine;
 
-            while(stringResult.IndexOf("<") != -1 && stringResult.IndexOf(">") != -1)
+            while(stringResult.IndexOf("<") != -1 && stringResult.IndexOf(">", stringResult.IndexOf("<")) != -1)
             {
                 int start = stringResult.IndexOf("<"); 
-                int end = stringResult.IndexOf(">");
+                int end = stringResult.IndexOf(">", start);
                 stringResult = stringResult.Substring(0, start) + stringResult.Substring(end+1);
             }
                
@@ -656,7 +663,10 @@ namespace ConsoleApp1
                             _description_tram = _flux_tram_wb.Cells["B" + i_line].Value.ToString().Trim();    
                         }
 
-                        _gtin_tram = _flux_tram_wb.Cells["C" + i_line].Value.ToString().Trim();
+                        if (_flux_tram_wb.Cells["C" + i_line].Value != null)
+                        {
+                            _gtin_tram = _flux_tram_wb.Cells["C" + i_line].Value.ToString().Trim();
+                        }
                         
                         continuer = true;
                     }

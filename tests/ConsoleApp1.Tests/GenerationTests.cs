@@ -13,18 +13,18 @@ namespace ConsoleApp1.Tests
         public static string _sku_long = "CEINTURE-" + new string('9', 66);
         static string _description_longue = "Robe " + new string('a', 700);
 
-        // Export : A..R, dont une ligne sans prix actuel (laissée de côté)
+        // Export : A..R, dont une ligne sans prix actuel (laissée de côté) et des cellules vides
         static string[][] _produits = {
             new[] { "P1", "Sac CUIR", "<p>Beau sac&gt; en ✅cuir➔</p>", "/p/sac", "/i/sac.jpg", "3", "59,90", "49,90", "Talnevex", "SAC#1.a:b;c/d~e f", "111", null, "Couleur", "Noir", "Sexe", "Femme", null, null },
             new[] { "P1", "Sac CUIR", "<p>Beau sac</p>", "/p/sac", null, "0", "59,90", "49,90", "Talnevex", "SAC-2", "112", null, null, null, null, null, "Color", "Rouge" },
             new[] { "P5", "Pull", "<p>Pull en laine</p>", "/p/pull", "/i/pull.jpg", "1", "30", null, "Talnevex", "PULL-1" },
-            new[] { "P2", "CEINTURE large", "<b>ok</b>", "/p/ceinture", "/i/ceinture.jpg", "2", "30", "25", "Talnevex", _sku_long },
-            new[] { "P3", "Robe", "<p>" + _description_longue + "</p>", "/p/robe", "/i/robe.jpg", "1", "10", "8", "Talnevex", "ROBE-1", null, null, "Sexe", "Femme", "Couleur", "Bleu" },
-            new[] { "P4", "Jupe", "<p>Jupe plissée</p>", "/p/jupe", "/i/jupe.jpg", "4", "20", "15", "Talnevex", "JUPE-1" },
+            new[] { "P2", "CEINTURE large", "><b>ok</b><", "/p/ceinture", "/i/ceinture.jpg", "2", "30", "25", null, _sku_long },
+            new[] { "P3", "Robe", "<p>" + _description_longue + "</p>", "/p/robe", "/i/robe.jpg", "1", "10", "8", "Talnevex", null, null, null, "Sexe", "Femme", "Couleur", "Bleu" },
+            new[] { "P4", "Jupe", "<p>Jupe plissée</p>", "/p/jupe", null, "4", "20", "15", "Talnevex", "JUPE-1" },
         };
 
         static string[][] _tram = {
-            new[] { "AUTRE-1", "Autre description", "3760000000000" },
+            new[] { "SAC-2", "Autre description", null },
             new[] { "JUPE-1", "Description TRAM de la jupe", "3760000000017" },
         };
 
@@ -140,9 +140,9 @@ namespace ConsoleApp1.Tests
             string[] _attendu = {
                 "P1;Sac CUIR;Beau sac en cuir;/p/sac?variant=111;/i/sac.jpg;in stock;59.90;49.90;Talnevex;;SAC-1-a-b-c-d-e-f;;new;Noir;Femme",
                 "P1;Sac CUIR;Beau sac en cuir;/p/sac?variant=112;/i/sac.jpg;out of stock;59.90;49.90;Talnevex;;SAC-2;;new;Rouge;",
-                "P2;CEINTURE large;CEINTURE large;/p/ceinture;/i/ceinture.jpg;in stock;30;25;Talnevex;;" + Generation._sku_long + ";;new;;",
-                "P3;Robe;" + _description_coupee + ";/p/robe;/i/robe.jpg;in stock;10;8;Talnevex;;ROBE-1;;new;Bleu;Femme",
-                "P4;Jupe;Description TRAM de la jupe;/p/jupe;/i/jupe.jpg;in stock;20;15;Talnevex;3760000000017;JUPE-1;;new;;",
+                "P2;CEINTURE large;CEINTURE large;/p/ceinture;/i/ceinture.jpg;in stock;30;25;;;" + Generation._sku_long + ";;new;;",
+                "P3;Robe;" + _description_coupee + ";/p/robe;/i/robe.jpg;in stock;10;8;Talnevex;;;;new;Bleu;Femme",
+                "P4;Jupe;Description TRAM de la jupe;/p/jupe;;in stock;20;15;Talnevex;3760000000017;JUPE-1;;new;;",
             };
             string[] _csv = File.ReadAllLines(_generation._dossier_talnevex + "OUT/flux-talnevex-fr.csv");
             Assert.Equal("ID;nom usuel du produit;descriptif;URL page produit;URL image produit;stock;prix barré TTC du produit;prix actuel TTC du produit;marque;EAN;reference interne;reference fabriquant;indicateur de nouveaute;Couleur;categorie du produit", _csv[0]);
@@ -158,9 +158,9 @@ namespace ConsoleApp1.Tests
             Assert.Equal(new[] {
                 "SAC-1-a-b-c-d-e-f;Sac CUIR;Beau sac en cuir;;;/p/sac?variant=111;/i/sac.jpg;new;in stock;59.90;49.90;;Talnevex;SAC-1-a-b-c-d-e-f;;Femme;Noir;",
                 "SAC-2;Sac CUIR;Beau sac en cuir;;;/p/sac?variant=112;/i/sac.jpg;new;out of stock;59.90;49.90;;Talnevex;SAC-2;;;Rouge;",
-                Generation._sku_long + ";CEINTURE large;Ceinture large;;;/p/ceinture;/i/ceinture.jpg;new;in stock;30;25;;Talnevex;" + Generation._sku_long + ";;;;",
-                "ROBE-1;Robe;" + _description_coupee + ";;;/p/robe;/i/robe.jpg;new;in stock;10;8;;Talnevex;ROBE-1;;Femme;Bleu;",
-                "JUPE-1;Jupe;Description tram de la jupe;;;/p/jupe;/i/jupe.jpg;new;in stock;20;15;3760000000017;Talnevex;JUPE-1;;;;",
+                Generation._sku_long + ";CEINTURE large;Ceinture large;;;/p/ceinture;/i/ceinture.jpg;new;in stock;30;25;;;" + Generation._sku_long + ";;;;",
+                ";Robe;" + _description_coupee + ";;;/p/robe;/i/robe.jpg;new;in stock;10;8;;Talnevex;;;Femme;Bleu;",
+                "JUPE-1;Jupe;Description tram de la jupe;;;/p/jupe;;new;in stock;20;15;3760000000017;Talnevex;JUPE-1;;;;",
             }, Lignes("flux-facebook-talnevex-fr.xlsx", "dpa_product_catalog_sample_feed"));
         }
 
@@ -170,9 +170,9 @@ namespace ConsoleApp1.Tests
             Assert.Equal(new[] {
                 "P1;Sac cuir;Beau sac en cuir;/p/sac?variant=111;/i/sac.jpg;in stock;59.90;49.90;Talnevex;;SAC-1-a-b-c-d-e-f;new;Noir;Femme;;;;",
                 "P1;Sac cuir;Beau sac en cuir;/p/sac?variant=112;/i/sac.jpg;out of stock;59.90;49.90;Talnevex;;SAC-2;new;Rouge;;;;;",
-                "P2;Ceinture large;Ceinture large;/p/ceinture;/i/ceinture.jpg;in stock;30;25;Talnevex;;CEINTURE-" + new string('9', 60) + ";new;;;;;;",
-                "P3;Robe;" + _description_coupee + ";/p/robe;/i/robe.jpg;in stock;10;8;Talnevex;;ROBE-1;new;Bleu;Femme;;;;",
-                "P4;Jupe;Description tram de la jupe;/p/jupe;/i/jupe.jpg;in stock;20;15;Talnevex;3760000000017;JUPE-1;new;;;;;;",
+                "P2;Ceinture large;Ceinture large;/p/ceinture;/i/ceinture.jpg;in stock;30;25;;;CEINTURE-" + new string('9', 60) + ";new;;;;;;",
+                "P3;Robe;" + _description_coupee + ";/p/robe;/i/robe.jpg;in stock;10;8;Talnevex;;;new;Bleu;Femme;;;;",
+                "P4;Jupe;Description tram de la jupe;/p/jupe;;in stock;20;15;Talnevex;3760000000017;JUPE-1;new;;;;;;",
             }, Lignes("flux-google-talnevex-fr.xlsx", "Feuil1"));
         }
 
