@@ -148,7 +148,7 @@ namespace ConsoleApp1
 
                     int i_line = 2;
                     
-                    string _marque = "";
+                    string _image = "";
                     string _ef = "";
                     string _ref = "";
                     string _gender = "";
@@ -177,7 +177,7 @@ namespace ConsoleApp1
                                 if (_sku_parent != _source_wb.Cells["A" + i_line].Value.ToString().Trim())
                                 { 
                                     _sku_parent = _source_wb.Cells["A" + i_line].Value.ToString().Trim();                                
-                                    _marque = Convert.ToString(_source_wb.Cells["E" + i_line].Value).Trim();
+                                    _image = Convert.ToString(_source_wb.Cells["E" + i_line].Value).Trim();
 
                                     // récupération description
                                     if (_description_tram == "") {
@@ -311,12 +311,12 @@ namespace ConsoleApp1
                                 }
                                 else
                                 {
-                                    _flux.Cells["E" + i_line_dest].Value = _marque;
+                                    _flux.Cells["E" + i_line_dest].Value = _image;
                                     
-                                    _content_csv = _content_csv + ";" + _marque.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
+                                    _content_csv = _content_csv + ";" + _image.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
                                     
-                                    _flux_xlsx_google_wb.Cells["E" + i_line_dest].Value = _marque;
-                                    _flux_xlsx_facebook_wb.Cells["G" + i_line_dest].Value = _marque;
+                                    _flux_xlsx_google_wb.Cells["E" + i_line_dest].Value = _image;
+                                    _flux_xlsx_facebook_wb.Cells["G" + i_line_dest].Value = _image;
                                 }
 
                                 // Stock
