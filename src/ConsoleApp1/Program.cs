@@ -149,7 +149,7 @@ namespace ConsoleApp1
                     int i_line = 2;
                     
                     string _image = "";
-                    string _ef = "";
+                    string _couleur = "";
                     string _ref = "";
                     string _gender = "";
                     string _sku = "";
@@ -188,7 +188,7 @@ namespace ConsoleApp1
                                     }                                
                                 }
 
-                                _ef = "";
+                                _couleur = "";
                                 _gender = "";
 
                                 if (_source_wb.Cells["M" + i_line].Value != null)
@@ -197,7 +197,7 @@ namespace ConsoleApp1
                                     {
                                         case "Color" :
                                         case "Couleur" :    
-                                            _ef =  _source_wb.Cells["N" + i_line].Value.ToString().Trim();
+                                            _couleur =  _source_wb.Cells["N" + i_line].Value.ToString().Trim();
                                             break;
                                         case "Sexe" :
                                             _gender =  _source_wb.Cells["N" + i_line].Value.ToString().Trim();
@@ -211,7 +211,7 @@ namespace ConsoleApp1
                                     {
                                         case "Color" :
                                         case "Couleur" : 
-                                            _ef = _source_wb.Cells["P" + i_line].Value.ToString().Trim();
+                                            _couleur = _source_wb.Cells["P" + i_line].Value.ToString().Trim();
                                             break;
                                         case "Sexe" :
                                             _gender = _source_wb.Cells["P" + i_line].Value.ToString().Trim();
@@ -225,7 +225,7 @@ namespace ConsoleApp1
                                     {
                                         case "Color" :
                                         case "Couleur" : 
-                                            _ef = _source_wb.Cells["R" + i_line].Value.ToString().Trim();
+                                            _couleur = _source_wb.Cells["R" + i_line].Value.ToString().Trim();
                                             break;
                                         case "Sexe" :
                                             _gender = _source_wb.Cells["R" + i_line].Value.ToString().Trim();
@@ -449,12 +449,12 @@ namespace ConsoleApp1
                                 _flux_xlsx_google_wb.Cells["L" + i_line_dest].Value = "new";
                                 _flux_xlsx_facebook_wb.Cells["H" + i_line_dest].Value = "new";
 
-                                // EF
-                                _flux.Cells["M" + i_line_dest].Value = _ef;
+                                // Couleur
+                                _flux.Cells["M" + i_line_dest].Value = _couleur;
                                 
-                                _content_csv = _content_csv + ";" + _ef.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
-                                _flux_xlsx_google_wb.Cells["M" + i_line_dest].Value = _ef;
-                                _flux_xlsx_facebook_wb.Cells["Q" + i_line_dest].Value = _ef;
+                                _content_csv = _content_csv + ";" + _couleur.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
+                                _flux_xlsx_google_wb.Cells["M" + i_line_dest].Value = _couleur;
+                                _flux_xlsx_facebook_wb.Cells["Q" + i_line_dest].Value = _couleur;
                                 
                                 // Gender
                                 _flux.Cells["N" + i_line_dest].Value = _gender;
