@@ -150,7 +150,7 @@ namespace ConsoleApp1
                     
                     string _image = "";
                     string _couleur = "";
-                    string _ref = "";
+                    string _description = "";
                     string _gender = "";
                     string _sku = "";
                     string _sku_parent = "";
@@ -181,10 +181,10 @@ namespace ConsoleApp1
 
                                     // récupération description
                                     if (_description_tram == "") {
-                                        _ref = traitement_description(_source_wb.Cells["C" + i_line].Value.ToString().Trim(),_source_wb.Cells["B" + i_line].Value.ToString().Trim());
+                                        _description = traitement_description(_source_wb.Cells["C" + i_line].Value.ToString().Trim(),_source_wb.Cells["B" + i_line].Value.ToString().Trim());
                                     }
                                     else {
-                                        _ref = _description_tram;
+                                        _description = _description_tram;
                                     }                                
                                 }
 
@@ -258,24 +258,24 @@ namespace ConsoleApp1
 
 
                                 // Description
-                                _flux.Cells["C" + i_line_dest].Value = _ref;
+                                _flux.Cells["C" + i_line_dest].Value = _description;
 
-                                _content_csv = _content_csv+ ";" + _ref.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
+                                _content_csv = _content_csv+ ";" + _description.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
 
-                                string _ref2="";
+                                string _description2="";
 
-                                _ref2 = _ref.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
+                                _description2 = _description.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
 
 
-                                if (_ref.Length < 4999)
+                                if (_description.Length < 4999)
                                 {
-                                    _flux_xlsx_google_wb.Cells["C" + i_line_dest].Value = _ref2[0].ToString().ToUpper() + _ref2.Substring(1).ToLower();
-                                    _flux_xlsx_facebook_wb.Cells["C" + i_line_dest].Value = _ref2[0].ToString().ToUpper() + _ref2.Substring(1).ToLower();
+                                    _flux_xlsx_google_wb.Cells["C" + i_line_dest].Value = _description2[0].ToString().ToUpper() + _description2.Substring(1).ToLower();
+                                    _flux_xlsx_facebook_wb.Cells["C" + i_line_dest].Value = _description2[0].ToString().ToUpper() + _description2.Substring(1).ToLower();
                                 }
                                 else
                                 {
-                                    _flux_xlsx_google_wb.Cells["C" + i_line_dest].Value = _ref2[0].ToString().ToUpper() + _ref2.Substring(1, 4998).ToLower();
-                                    _flux_xlsx_facebook_wb.Cells["C" + i_line_dest].Value = _ref2[0].ToString().ToUpper() + _ref2.Substring(1, 4998).ToLower();
+                                    _flux_xlsx_google_wb.Cells["C" + i_line_dest].Value = _description2[0].ToString().ToUpper() + _description2.Substring(1, 4998).ToLower();
+                                    _flux_xlsx_facebook_wb.Cells["C" + i_line_dest].Value = _description2[0].ToString().ToUpper() + _description2.Substring(1, 4998).ToLower();
                                 }
 
                                 // url
