@@ -648,9 +648,9 @@ namespace ConsoleApp1
             {
                 ExcelWorksheet _flux_tram_wb = _package.Workbook.Worksheets["flux"];
                 int i_line = 2;
-                bool continuer = false;
+                bool trouve = false;
 
-                while (_flux_tram_wb.Cells["A" + i_line].Value != null && continuer == false)
+                while (_flux_tram_wb.Cells["A" + i_line].Value != null && trouve == false)
                 {
                     if (sku == "14-691-Navy-5-4182") {
                         Console.WriteLine("###" + netoyer_reference(_flux_tram_wb.Cells["A" + i_line].Value.ToString().Trim()) + "### == ###" + sku + "###");
@@ -668,7 +668,7 @@ namespace ConsoleApp1
                             _gtin_tram = _flux_tram_wb.Cells["C" + i_line].Value.ToString().Trim();
                         }
                         
-                        continuer = true;
+                        trouve = true;
                     }
 
                     i_line++;  
